@@ -95,6 +95,7 @@ namespace cmarcedit
                             if (File.Exists(task_value))
                             {
                                 RunTask(原始檔, 目標檔, task_value, true);
+                                原始檔 = 目標檔;
                             }
                             break;
                         case "replace":
@@ -403,6 +404,7 @@ namespace cmarcedit
                           }
                           if (num_remove_changes > 0 && remove_temp.Trim().Length > 0)
                           {
+                            原始檔 = remove_temp;
                             Console.WriteLine("Delete Subfield Results:\n" + num_remove_changes + " modifications were made.\n\n");
                           }
 
@@ -582,7 +584,8 @@ namespace cmarcedit
                             options1[1] = newIndicator;
                             options1[2] = subcriteria;
                             options1[3] = newString;
-                            m.Change_Indicators(ref 原始檔, ref options1, out num_changes1);
+                            string indicator_temp = m.Change_Indicators(ref 原始檔, ref options1, out num_changes1);
+                            if (num_changes1 > 0) { 原始檔 = indicator_temp; }
                             break;
 
                         case "swap":
@@ -721,6 +724,7 @@ namespace cmarcedit
                           break;
                     }
                 }
+                if (原始檔 != 目標檔) { File.Copy(原始檔, 目標檔, true); }
             }
             catch (Exception)
             {
