@@ -205,23 +205,195 @@ namespace meedit60
             return result;
         }
 
-        public string Copy_Fields(ref string sSource, ref string[] fieldvalue, ref string options, out int count) { throw new NotImplementedException(); }
+        // Runs edit on each subfield (code and text, e.g. "aThe title") whose code is in codes (all when codes is empty)
+        // of the data fields with the tag; a null result removes the subfield.
+        private string EditSubfields(string sSource, string tag, string codes, LineEdit edit, out int count)
+        {
+            return EditLines(sSource, tag, delegate (string line)
+            {
+                string data = Data(line).PadRight(2);
+                if (IsControl(Tag(line))) { return line; }
+                string[] subfields = data.Substring(2).Split('$');
+                string newData = data.Substring(0, 2) + subfields[0];
+                for (int j = 1; j < subfields.Length; j++)
+                {
+                    string subfield = subfields[j];
+                    if (subfield.Length > 0 && (codes.Length == 0 || codes.IndexOf(subfield[0]) > -1)) { subfield = edit(subfield); }
+                    if (subfield != null) { newData += "$" + subfield; }
+                }
+                return newData == data ? line : Field(Tag(line), newData);
+            }, out count);
+        }
 
-        public string Edit_Subfield(ref string sSource, ref string[] values, ref int[] options, out int count) { throw new NotImplementedException(); }
+        // Returns the subfields whose code is in codes (all when codes is empty), each code renamed to the one at
+        // its position in newCodes; rest gets the others.
+        private static string TakeSubfields(string subfieldData, string codes, string newCodes, out string rest)
+        {
+            string taken = "";
+            rest = "";
+            string[] subfields = subfieldData.Split('$');
+            for (int j = 1; j < subfields.Length; j++)
+            {
+                int k = subfields[j].Length > 0 ? codes.IndexOf(subfields[j][0]) : -1;
+                if (codes.Length > 0 && k < 0) { rest += "$" + subfields[j]; }
+                else { taken += "$" + (k > -1 && k < newCodes.Length ? newCodes[k] + subfields[j].Substring(1) : subfields[j]); }
+            }
+            return taken;
+        }
 
-        public string Advanced_Edit(ref string sSource, ref string[] values, ref int[] options, out int count) { throw new NotImplementedException(); }
+        private static void RemoveTag(ArrayList record, string tag)
+        {
+            for (int i = record.Count - 1; i >= 0; i--)
+            {
+                if (Tag((string)record[i]) == tag) { record.RemoveAt(i); }
+            }
+        }
 
-        public string Edit_ControlField(ref string sSource, ref string[] values, out int count) { throw new NotImplementedException(); }
+        // Writes replace over the characters at position "N" or "N-M" when they equal find (or find is empty).
+        private static string AtPosition(string data, string position, string find, string replace)
+        {
+            string[] range = position.Split('-');
+            int start, end;
+            if (!int.TryParse(range[0], out start)) { return data; }
+            if (range.Length < 2 || !int.TryParse(range[1], out end)) { end = start; }
+            if (start < 0 || end < start || end >= data.Length || (find.Length > 0 && data.Substring(start, end - start + 1) != find)) { return data; }
+            return data.Substring(0, start) + replace + data.Substring(end + 1);
+        }
 
-        public string Remove_Subfield(ref string sSource, ref string[] values, ref int[] options, out int count) { throw new NotImplementedException(); }
+        public string Copy_Fields(ref string sSource, ref string[] fieldvalue, ref string options, out int count)
+        {
+            count = 0;
+            string destTag = fieldvalue[0].Substring(1);
+            ArrayList records = ReadRecords(sSource);
+            foreach (ArrayList record in records)
+            {
+                ArrayList copies = new ArrayList();
+                bool hasDest = false;
+                foreach (string line in record)
+                {
+                    hasDest = hasDest || Tag(line) == destTag;
+                    string data = Data(line).PadRight(2);
+                    if (Tag(line) != fieldvalue[1] || data.IndexOf(options) < 0) { continue; }
+                    if (IsControl(fieldvalue[1])) { copies.Add(Field(destTag, Data(line))); continue; }
+                    string rest;
+                    string taken = TakeSubfields(data.Substring(2), fieldvalue[4], "", out rest);
+                    if (taken.Length > 0) { copies.Add(Field(destTag, (fieldvalue[2].Trim().Length > 0 ? fieldvalue[2] : data.Substring(0, 2)) + taken)); }
+                }
+                if (copies.Count == 0 || (hasDest && fieldvalue[3].ToLower() == "true")) { continue; }
+                if (fieldvalue[3].ToLower() == "false") { RemoveTag(record, destTag); }
+                foreach (string copy in copies) { Insert(record, copy); }
+                count += copies.Count;
+            }
+            return WriteRecords(records);
+        }
 
-        public string Remove_Subfield_Text(ref string sSource, ref string[] values, ref int[] options, out int count) { throw new NotImplementedException(); }
+        public string Edit_Subfield(ref string sSource, ref string[] values, ref int[] options, out int count)
+        {
+            string find = values[2], replace = values[3];
+            int mode = options[1];
+            return EditSubfields(sSource, values[0].Substring(1), values[1], delegate (string subfield)
+            {
+                if (mode == (int)TextCompare.REGEX) { return Change(subfield, find, replace, mode); }
+                return subfield[0] + Change(subfield.Substring(1), find, replace, mode);
+            }, out count);
+        }
 
-        public string Edit_Field(ref string sSource, ref string criteria, ref string find, ref string replace, int mode, out int count) { throw new NotImplementedException(); }
+        public string Advanced_Edit(ref string sSource, ref string[] values, ref int[] options, out int count)
+        {
+            string codes = values[1], find = values[2], replace = values[3];
+            int mode = options[1];
+            return EditLines(sSource, values[0].Substring(1), delegate (string line)
+            {
+                string rest;
+                if (!IsControl(Tag(line)) && TakeSubfields(Data(line), codes, "", out rest).Length == 0) { return line; }
+                return Field(Tag(line), Change(Data(line), find, replace, mode));
+            }, out count);
+        }
 
-        public string Change_Indicators(ref string sSource, ref string[] options, out int count) { throw new NotImplementedException(); }
+        public string Edit_ControlField(ref string sSource, ref string[] values, out int count)
+        {
+            string position = values[1], find = values[2], replace = values[3];
+            return EditLines(sSource, values[0].Substring(1), delegate (string line)
+            {
+                return Field(Tag(line), AtPosition(Data(line), position, find, replace));
+            }, out count);
+        }
 
-        public string Swap_Fields(ref string sSource, ref string[] source, ref string[] dest, ref int[] options, out int count) { throw new NotImplementedException(); }
+        public string Remove_Subfield(ref string sSource, ref string[] values, ref int[] options, out int count)
+        {
+            Regex holds = Pattern(values[2], options[1]);
+            return EditSubfields(sSource, values[0].Substring(1), values[1].Replace("$", ""), delegate (string subfield)
+            {
+                return holds.IsMatch(subfield.Substring(1)) ? null : subfield;
+            }, out count);
+        }
+
+        public string Remove_Subfield_Text(ref string sSource, ref string[] values, ref int[] options, out int count)
+        {
+            string text = values[2];
+            int mode = options[1];
+            return EditSubfields(sSource, values[0].Substring(1), values[1].Replace("$", ""), delegate (string subfield)
+            {
+                return subfield[0] + Change(subfield.Substring(1), text, "", mode);
+            }, out count);
+        }
+
+        public string Edit_Field(ref string sSource, ref string criteria, ref string find, ref string replace, int mode, out int count)
+        {
+            string[] tagPosition = criteria.Split('|');
+            string sFind = find, sReplace = replace;
+            return EditLines(sSource, tagPosition[0], delegate (string line)
+            {
+                if (tagPosition.Length > 1 && tagPosition[1].Length > 0) { return Field(Tag(line), AtPosition(Data(line), tagPosition[1], sFind, sReplace)); }
+                return Field(Tag(line), Change(Data(line), sFind, sReplace, mode));
+            }, out count);
+        }
+
+        public string Change_Indicators(ref string sSource, ref string[] options, out int count)
+        {
+            string match = options[1], newIndicators = options[3];
+            return EditLines(sSource, options[0].Substring(1), delegate (string line)
+            {
+                string data = Data(line).PadRight(2);
+                if (IsControl(Tag(line)) || !IndicatorsMatch(data, match)) { return line; }
+                string indicators = "";
+                for (int i = 0; i < 2; i++) { indicators += i < newIndicators.Length && newIndicators[i] != '*' ? newIndicators[i] : data[i]; }
+                return Field(Tag(line), indicators + data.Substring(2));
+            }, out count);
+        }
+
+        public string Swap_Fields(ref string sSource, ref string[] source, ref string[] dest, ref int[] options, out int count)
+        {
+            count = 0;
+            string tag = source[0], destTag = source[3];
+            ArrayList records = ReadRecords(sSource);
+            foreach (ArrayList record in records)
+            {
+                ArrayList moved = new ArrayList();
+                for (int i = 0; i < record.Count; i++)
+                {
+                    string data = Data((string)record[i]).PadRight(2);
+                    if (Tag((string)record[i]) != tag || (source[4] != "1" && !IndicatorsMatch(data, source[1])) || data.IndexOf(dest[2]) < 0
+                        || (options[0] > 0 && data[options[0] - 1].ToString() != dest[3])) { continue; }
+                    string rest;
+                    string taken = TakeSubfields(data.Substring(2), source[2], dest[1], out rest);
+                    if (taken.Length == 0) { continue; }
+                    moved.Add((options[2] == 1 && dest[0].Trim().Length > 0 ? dest[0] : data.Substring(0, 2)) + taken);
+                    if (options[1] == 1) { record[i] = rest.Length > 0 ? Field(tag, data.Substring(0, 2) + rest) : null; }
+                }
+                while (record.Contains(null)) { record.Remove(null); }
+                if (moved.Count > 0 && dest[4].ToLower() == "true") { RemoveTag(record, destTag); }
+                foreach (string field in moved)
+                {
+                    int first = 0;
+                    while (first < record.Count && Tag((string)record[first]) != destTag) { first++; }
+                    if (options[3] == 1 && first < record.Count) { record[first] = (string)record[first] + field.Substring(2); }
+                    else { Insert(record, Field(destTag, field)); }
+                    count++;
+                }
+            }
+            return WriteRecords(records);
+        }
 
         public string BuildNewField(string sSource, Hashtable info, out int count) { throw new NotImplementedException(); }
 
