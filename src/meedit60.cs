@@ -241,6 +241,15 @@ namespace meedit60
             return taken;
         }
 
+        private static int IndexOfTag(ArrayList record, string tag)
+        {
+            for (int i = 0; i < record.Count; i++)
+            {
+                if (Tag((string)record[i]) == tag) { return i; }
+            }
+            return -1;
+        }
+
         private static void RemoveTag(ArrayList record, string tag)
         {
             for (int i = record.Count - 1; i >= 0; i--)
@@ -268,10 +277,8 @@ namespace meedit60
             foreach (ArrayList record in records)
             {
                 ArrayList copies = new ArrayList();
-                bool hasDest = false;
                 foreach (string line in record)
                 {
-                    hasDest = hasDest || Tag(line) == destTag;
                     string data = Data(line).PadRight(2);
                     if (Tag(line) != fieldvalue[1] || data.IndexOf(options) < 0) { continue; }
                     if (IsControl(fieldvalue[1])) { copies.Add(Field(destTag, Data(line))); continue; }
@@ -279,7 +286,7 @@ namespace meedit60
                     string taken = TakeSubfields(data.Substring(2), fieldvalue[4], "", out rest);
                     if (taken.Length > 0) { copies.Add(Field(destTag, (fieldvalue[2].Trim().Length > 0 ? fieldvalue[2] : data.Substring(0, 2)) + taken)); }
                 }
-                if (copies.Count == 0 || (hasDest && fieldvalue[3].ToLower() == "true")) { continue; }
+                if (copies.Count == 0 || (IndexOfTag(record, destTag) > -1 && fieldvalue[3].ToLower() == "true")) { continue; }
                 if (fieldvalue[3].ToLower() == "false") { RemoveTag(record, destTag); }
                 foreach (string copy in copies) { Insert(record, copy); }
                 count += copies.Count;
@@ -385,9 +392,8 @@ namespace meedit60
                 if (moved.Count > 0 && dest[4].ToLower() == "true") { RemoveTag(record, destTag); }
                 foreach (string field in moved)
                 {
-                    int first = 0;
-                    while (first < record.Count && Tag((string)record[first]) != destTag) { first++; }
-                    if (options[3] == 1 && first < record.Count) { record[first] = (string)record[first] + field.Substring(2); }
+                    int first = IndexOfTag(record, destTag);
+                    if (options[3] == 1 && first > -1) { record[first] = (string)record[first] + field.Substring(2); }
                     else { Insert(record, Field(destTag, field)); }
                     count++;
                 }
@@ -395,11 +401,93 @@ namespace meedit60
             return WriteRecords(records);
         }
 
-        public string BuildNewField(string sSource, Hashtable info, out int count) { throw new NotImplementedException(); }
+        // The value of a buildnewfield placeholder (TAG or TAG$codes, then any .function(args)), or null when the record lacks the field.
+        private static string Placeholder(ArrayList record, string proxy)
+        {
+            int i = IndexOfTag(record, proxy.Substring(0, 3));
+            if (i < 0) { return null; }
+            Match name = Regex.Match(proxy, @"^.{3}(\$([^.]*))?");
+            string value = Data((string)record[i]);
+            if (!IsControl(Tag((string)record[i]))) { value = value.PadRight(2).Substring(2); }
+            if (name.Groups[2].Success)
+            {
+                string rest;
+                string[] subfields = TakeSubfields(value, name.Groups[2].Value, "", out rest).Split('$');
+                value = "";
+                for (int j = 1; j < subfields.Length; j++) { value += (j > 1 ? " " : "") + subfields[j].Substring(1); }
+            }
+            foreach (Match function in Regex.Matches(proxy.Substring(name.Length), @"\.([a-z]+)\(([^)]*)\)"))
+            {
+                string[] args = function.Groups[2].Value.Split(',');
+                switch (function.Groups[1].Value)
+                {
+                    case "substring":
+                        int start = Math.Min(int.Parse(args[0]), value.Length);
+                        value = args.Length > 1 ? value.Substring(start, Math.Min(int.Parse(args[1]), value.Length - start)) : value.Substring(start);
+                        break;
+                    case "replace": value = value.Replace(args[0], args[1]); break;
+                    case "trim": value = value.Trim(); break;
+                    case "lcase": value = value.ToLower(); break;
+                    case "ucase": value = value.ToUpper(); break;
+                }
+            }
+            return value;
+        }
 
-        public string ConvertToDecimalDegrees(string sSource, string fields, out int count) { throw new NotImplementedException(); }
+        public string BuildNewField(string sSource, Hashtable info, out int count)
+        {
+            count = 0;
+            string pattern = (string)info["pattern"];
+            ArrayList records = ReadRecords(sSource);
+            foreach (ArrayList record in records)
+            {
+                string line = pattern;
+                foreach (string proxy in (ArrayList)info["proxyParams"])
+                {
+                    string value = Placeholder(record, proxy);
+                    if (value == null && (int)info["AlwayAdd"] != 1) { line = null; break; }
+                    if (value == null) { value = ""; }
+                    if ((int)info["isEscaped"] == 1) { value = value.Replace("$", "{dollar}"); }
+                    line = line.Replace("{" + proxy + "}", value);
+                }
+                if (line == null || ((int)info["ifNotPresent"] == 1 && IndexOfTag(record, Tag(pattern)) > -1)) { continue; }
+                if ((int)info["ReplaceIfFound"] == 1) { RemoveTag(record, Tag(pattern)); }
+                Insert(record, line);
+                count++;
+            }
+            return WriteRecords(records);
+        }
 
-        public string CleanSmartCharaters(string sSource, Hashtable pairs, out bool changed) { throw new NotImplementedException(); }
+        // fields is "TAG:c1:c2:c3:c4"; hdddmmss values in those subfields become decimal degrees.
+        public string ConvertToDecimalDegrees(string sSource, string fields, out int count)
+        {
+            string[] parts = fields.Split(':');
+            return EditSubfields(sSource, parts[0], parts[1] + parts[2] + parts[3] + parts[4], delegate (string subfield)
+            {
+                Match degrees = Regex.Match(subfield.Substring(1), @"^([NSEW])(\d{3})(\d{2})(\d{2})$");
+                if (!degrees.Success) { return subfield; }
+                double value = int.Parse(degrees.Groups[2].Value) + int.Parse(degrees.Groups[3].Value) / 60.0 + int.Parse(degrees.Groups[4].Value) / 3600.0;
+                if (degrees.Groups[1].Value == "W" || degrees.Groups[1].Value == "S") { value = -value; }
+                return subfield[0] + Math.Round(value, 6).ToString(CultureInfo.InvariantCulture);
+            }, out count);
+        }
+
+        // pairs maps find to replace; a find that starts with "#regex_" is a regular expression.
+        public string CleanSmartCharaters(string sSource, Hashtable pairs, out bool changed)
+        {
+            int count;
+            string result = EditLines(sSource, null, delegate (string line)
+            {
+                foreach (DictionaryEntry pair in pairs)
+                {
+                    string find = (string)pair.Key;
+                    line = find.StartsWith("#regex_") ? Regex.Replace(line, find.Substring(7), (string)pair.Value) : line.Replace(find, (string)pair.Value);
+                }
+                return line;
+            }, out count);
+            changed = count > 0;
+            return result;
+        }
 
         public string AACR2TwoRDA(string sSource, string sDest, RDAFields rda, string abbrevPath, string fieldsPath, out int count) { throw new NotImplementedException(); }
 
