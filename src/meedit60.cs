@@ -489,7 +489,67 @@ namespace meedit60
             return result;
         }
 
-        public string AACR2TwoRDA(string sSource, string sDest, RDAFields rda, string abbrevPath, string fieldsPath, out int count) { throw new NotImplementedException(); }
+        // Writes sDest (read after the whole source); rows of fieldsPath are TAG, leader/06 codes, field line; rows of abbrevPath abbreviation, expansion.
+        public string AACR2TwoRDA(string sSource, string sDest, RDAFields rda, string abbrevPath, string fieldsPath, out int count)
+        {
+            count = 0;
+            Hashtable wanted = new Hashtable();
+            wanted["336"] = rda.f336;
+            wanted["337"] = rda.f337_338;
+            wanted["338"] = rda.f337_338;
+            wanted["344"] = rda.f344;
+            wanted["346"] = rda.f346;
+            wanted["347"] = rda.f347;
+            wanted["380"] = rda.f380;
+            wanted["381"] = rda.f381;
+            string[] rows = File.ReadAllLines(fieldsPath, Encoding.UTF8);
+            string[] abbreviations = File.ReadAllLines(abbrevPath, Encoding.UTF8);
+            ArrayList records = ReadRecords(sSource);
+            foreach (ArrayList record in records)
+            {
+                for (int i = 0; i < record.Count; i++)
+                {
+                    string line = (string)record[i];
+                    string tag = Tag(line);
+                    if (rda.fQualified_Info && tag == "020") { line = Regex.Replace(line, @"(\$a[^$\s]+) \(([^)]*)\)", "$1$$q$2"); }
+                    if (rda.f040 && tag == "040" && line.IndexOf("$erda") < 0) { line += "$erda"; }
+                    if ((rda.dGMD || rda.fGMD) && tag == "245" || rda.fGMD && (tag.StartsWith("7") || tag.StartsWith("8"))) { line = Regex.Replace(line, @" ?\$h\[[^\]]*\]", ""); }
+                    if (rda.f502 && tag == "502") { line = Regex.Replace(line, @"\$aThesis \(([^)]*)\)--(.*), (\d{4}\.?)$", "$$b$1$$c$2$$d$3"); }
+                    if (rda.fAbbrev && (tag == "250" || tag == "300"))
+                    {
+                        foreach (string row in abbreviations)
+                        {
+                            string[] pair = row.Split('\t');
+                            if (pair.Length > 1) { line = Regex.Replace(line, @"(?<=[\s(\[]|\$.)" + Regex.Escape(pair[0]) + @"(?!\w)", pair[1]); }
+                        }
+                    }
+                    if (rda.f260 && tag == "260")
+                    {
+                        string data = Data(line).PadRight(2);
+                        line = Field("264", data[0] + "1" + data.Substring(2));
+                        Match date = Regex.Match(line, @"(\$c|, )([c©])(\d{4})\.?$");
+                        if (date.Success)
+                        {
+                            line = line.Substring(0, date.Index).TrimEnd(',', ' ');
+                            if (!line.EndsWith(".")) { line += "."; }
+                            record.Insert(i + 1, Field("264", data[0] + "4$c" + (rda.f264_sign ? "©" : date.Groups[2].Value) + date.Groups[3].Value));
+                            count++;
+                        }
+                    }
+                    if (line != (string)record[i]) { record[i] = line; count++; }
+                }
+                string leader = Data((string)record[0]);
+                char type = Tag((string)record[0]) == "LDR" && leader.Length > 6 ? leader[6] : ' ';
+                foreach (string row in rows)
+                {
+                    string[] cols = row.Split('\t');
+                    if (cols.Length < 3 || !true.Equals(wanted[cols[0]]) || cols[1].IndexOf(type) < 0 || IndexOfTag(record, cols[0]) > -1) { continue; }
+                    Insert(record, cols[2]);
+                    count++;
+                }
+            }
+            return WriteRecords(records, sDest);
+        }
 
         public string BuildLinks(string sSource, string sDest, Hashtable prefs) { throw new NotImplementedException(); }
     }
