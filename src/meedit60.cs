@@ -4,6 +4,8 @@ using System.IO;
 using System.Collections;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Net.Http;
+using System.Xml;
 
 namespace meedit60
 {
@@ -241,6 +243,16 @@ namespace meedit60
             return taken;
         }
 
+        // The texts of the subfields whose code is in codes, each with the trim characters cut from its end, joined by separator.
+        private static string JoinSubfields(string subfieldData, string codes, string separator, string trim)
+        {
+            string rest;
+            string[] subfields = TakeSubfields(subfieldData, codes, "", out rest).Split('$');
+            string text = "";
+            for (int j = 1; j < subfields.Length; j++) { text += (j > 1 ? separator : "") + subfields[j].Substring(1).TrimEnd(trim.ToCharArray()); }
+            return text;
+        }
+
         private static int IndexOfTag(ArrayList record, string tag)
         {
             for (int i = 0; i < record.Count; i++)
@@ -409,13 +421,7 @@ namespace meedit60
             Match name = Regex.Match(proxy, @"^.{3}(\$([^.]*))?");
             string value = Data((string)record[i]);
             if (!IsControl(Tag((string)record[i]))) { value = value.PadRight(2).Substring(2); }
-            if (name.Groups[2].Success)
-            {
-                string rest;
-                string[] subfields = TakeSubfields(value, name.Groups[2].Value, "", out rest).Split('$');
-                value = "";
-                for (int j = 1; j < subfields.Length; j++) { value += (j > 1 ? " " : "") + subfields[j].Substring(1); }
-            }
+            if (name.Groups[2].Success) { value = JoinSubfields(value, name.Groups[2].Value, " ", ""); }
             foreach (Match function in Regex.Matches(proxy.Substring(name.Length), @"\.([a-z]+)\(([^)]*)\)"))
             {
                 string[] args = function.Groups[2].Value.Split(',');
@@ -551,6 +557,79 @@ namespace meedit60
             return WriteRecords(records, sDest);
         }
 
-        public string BuildLinks(string sSource, string sDest, Hashtable prefs) { throw new NotImplementedException(); }
+        private HttpClient client;
+
+        // The URI that a linked-data service answers for url with a redirect (X-Uri, else Location), or null.
+        private string Lookup(string url)
+        {
+            if (client == null)
+            {
+                HttpClientHandler handler = new HttpClientHandler();
+                handler.AllowAutoRedirect = false;
+                client = new HttpClient(handler);
+                client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", "cmarcedit/" + MARCEDIT_VERSION);
+            }
+            HttpResponseMessage response = client.Send(new HttpRequestMessage(HttpMethod.Get, url));
+            int status = (int)response.StatusCode;
+            if (status < 300 || status > 399) { return null; }
+            System.Collections.Generic.IEnumerable<string> values;
+            if (response.Headers.TryGetValues("X-Uri", out values)) { foreach (string value in values) { return value; } }
+            return response.Headers.Location == null ? null : response.Headers.Location.ToString();
+        }
+
+        // Adds the URI that url answers to the field as $0, unless the field has it.
+        private string Link(string line, string url)
+        {
+            string uri = Lookup(url);
+            return uri == null || line.IndexOf(uri) > -1 ? line : line + "$0" + uri;
+        }
+
+        // Writes sDest (read after the whole source) with the URIs of names, subjects, 336-338 and the OCLC work.
+        public string BuildLinks(string sSource, string sDest, Hashtable prefs)
+        {
+            Hashtable services = new Hashtable();
+            services["idloc"] = "https://id.loc.gov/";
+            services["viaf"] = "https://viaf.org/viaf/";
+            services["oclc"] = "https://experiment.worldcat.org/oclc/";
+            if (prefs["RULESFILE"] != null)
+            {
+                XmlDocument profile = new XmlDocument();
+                profile.Load((string)prefs["RULESFILE"]);
+                foreach (XmlNode node in profile.DocumentElement.ChildNodes) { services[node.Name] = node.InnerText.Trim(); }
+            }
+            ArrayList records = ReadRecords(sSource);
+            foreach (ArrayList record in records)
+            {
+                for (int i = 0; i < record.Count; i++)
+                {
+                    string line = (string)record[i];
+                    string tag = Tag(line);
+                    string data = Data(line).PadRight(2);
+                    bool name = Regex.IsMatch(tag, "^[167](00|10|11)$");
+                    string label = "", vocabulary = "";
+                    if (name && true.Equals(prefs["LCID"])) { label = JoinSubfields(data.Substring(2), "abcdq", " ", " .,"); vocabulary = "authorities/names"; }
+                    if ((tag == "650" || tag == "651") && data[1] == '0' && true.Equals(prefs["AUTOSUBJECT"])) { label = JoinSubfields(data.Substring(2), "axyz", "--", " .,"); vocabulary = "authorities/subjects"; }
+                    if ((tag == "336" || tag == "337" || tag == "338") && true.Equals(prefs["F3xx"]))
+                    {
+                        label = JoinSubfields(data.Substring(2), "a", "", " .,");
+                        vocabulary = tag == "336" ? "vocabulary/contentTypes" : tag == "337" ? "vocabulary/mediaTypes" : "vocabulary/carriers";
+                    }
+                    if (label.Length > 0) { line = Link(line, services["idloc"] + vocabulary + "/label/" + Uri.EscapeDataString(label)); }
+                    Match lc = Regex.Match(line, @"id\.loc\.gov/authorities/names/([^$\s]+)");
+                    if (name && lc.Success && true.Equals(prefs["VIAF"])) { line = Link(line, services["viaf"] + "sourceID/LC%7C" + lc.Groups[1].Value); }
+                    record[i] = line;
+                }
+                if (!true.Equals(prefs["OCLCWORKID"])) { continue; }
+                for (int i = 0; i < record.Count; i++)
+                {
+                    Match number = Regex.Match(Data((string)record[i]), @"(^|\(OCoLC\))(ocm|ocn|on)?(\d+)");
+                    if (Tag((string)record[i]) != (string)prefs["OCLCFIELD"] || !number.Success) { continue; }
+                    string uri = Lookup(services["oclc"] + number.Groups[3].Value);
+                    if (uri != null && string.Join("\n", record.ToArray()).IndexOf(uri) < 0) { Insert(record, "=758  \\\\$1" + uri); }
+                    break;
+                }
+            }
+            return WriteRecords(records, sDest);
+        }
     }
 }
