@@ -17,7 +17,7 @@ namespace meedit60
 
         public class RDAFields
         {
-            public bool f336, f337_338, f344, f346, f347, f380, f381, fQualified_Info, f040, f260, dGMD, fGMD, fAbbrev, f264_sign, f502;
+            public bool f336, f337_338, f344, f345, f346, f347, f380, f381, fQualified_Info, f040, f260, dGMD, fGMD, fAbbrev, f264_sign, f502;
         }
 
         public string MARCEDIT_VERSION = "";
@@ -504,6 +504,7 @@ namespace meedit60
             wanted["337"] = rda.f337_338;
             wanted["338"] = rda.f337_338;
             wanted["344"] = rda.f344;
+            wanted["345"] = rda.f345;
             wanted["346"] = rda.f346;
             wanted["347"] = rda.f347;
             wanted["380"] = rda.f380;

@@ -531,7 +531,7 @@ namespace cmarcedit
                                             break;
                                         case 2: rda.f344 = Convert.ToBoolean(Convert.ToInt32(rdaSettings[j]));
                                             break;
-                                        case 3: rda.f344 = Convert.ToBoolean(Convert.ToInt32(rdaSettings[j]));
+                                        case 3: rda.f345 = Convert.ToBoolean(Convert.ToInt32(rdaSettings[j]));
                                             break;
                                         case 4: rda.f346 = Convert.ToBoolean(Convert.ToInt32(rdaSettings[j]));
                                             break;
@@ -726,8 +726,10 @@ namespace cmarcedit
                 }
                 if (原始檔 != 目標檔) { File.Copy(原始檔, 目標檔, true); }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.Error.WriteLine("Task failed: " + ex.Message);
+                Environment.ExitCode = 1;
             }
         }
 

@@ -44,6 +44,15 @@ namespace cmarcedit.tests
             Console.SetOut(output);
             Program.Main(new string[] { Source, Dest });
             Assert.StartsWith("Usage:", output.ToString());
+
+            StringWriter error = new StringWriter();
+            Console.SetError(error);
+            Task("bad.txt", "replace\tcats\tDogs\tnot a number");
+            Program.Main(new string[] { Source, Dest + ".bad", "bad.txt" });
+            Assert.StartsWith("Task failed:", error.ToString());
+            Assert.Equal(1, Environment.ExitCode);
+            Assert.False(File.Exists(Dest + ".bad"));
+            Environment.ExitCode = 0;
         }
 
         [Fact]
