@@ -17,8 +17,7 @@ namespace cmarcedit
 
         internal static void RunTask(string sSource, string sDest, string lpath, bool bSilent = false)
         {
-            string 原始檔 = sSource;
-            string 目標檔 = sDest;
+            string workingFile = sSource;
             try
             {
                 string currentLine = "";
@@ -94,8 +93,8 @@ namespace cmarcedit
                             tasks_in_process.Add(task_value, action[0]);
                             if (File.Exists(task_value))
                             {
-                                RunTask(原始檔, 目標檔, task_value, true);
-                                原始檔 = 目標檔;
+                                RunTask(workingFile, sDest, task_value, true);
+                                workingFile = sDest;
                             }
                             break;
                         case "replace":
@@ -125,10 +124,10 @@ namespace cmarcedit
                                 isTag = Convert.ToInt32(field_specific);
                             }
 
-                            r_temp = m.Replace_Special(ref 原始檔, ref find, ref replace, repcount, ref tags, isTag, out num_changes);
+                            r_temp = m.Replace_Special(ref workingFile, ref find, ref replace, repcount, ref tags, isTag, out num_changes);
                             if (num_changes > 0 && r_temp.Length > 0)
                             {
-                                原始檔 = r_temp;
+                                workingFile = r_temp;
                             }
                             Console.WriteLine("Replace Results:\nFind: " + find + "\nReplace: " + replace + "\nResults: " + num_changes + " modifications were made.\n\n");
 
@@ -156,10 +155,10 @@ namespace cmarcedit
                             fieldvalue[2] = destIndicators;
                             fieldvalue[3] = dontReplaceValue;
                             int num_copy_changes = 0;
-                            copy_temp = m.Copy_Fields(ref 原始檔, ref fieldvalue, ref options, out num_copy_changes);
+                            copy_temp = m.Copy_Fields(ref workingFile, ref fieldvalue, ref options, out num_copy_changes);
                             if (copy_temp.Trim().Length > 0 || num_copy_changes > 0)
                             {
-                                原始檔 = copy_temp;
+                                workingFile = copy_temp;
                             }
                             Console.WriteLine("Copy Field Results:\n" + num_copy_changes + " modifications were made.\n\n");
 
@@ -177,10 +176,10 @@ namespace cmarcedit
 
                             int num_add_changes = 0;
                             criteria = "=" + criteria + "  " + indicators;
-                            string add_temp = m.AddField(ref 原始檔, ref criteria, position, opt, out num_add_changes);
+                            string add_temp = m.AddField(ref workingFile, ref criteria, position, opt, out num_add_changes);
                             if (add_temp.Trim().Length > 0 || num_add_changes > 0)
                             {
-                                原始檔 = add_temp;
+                                workingFile = add_temp;
                             }
 
                             Console.WriteLine("Add Field Results:\nCriteria: " + criteria + "\n" + num_add_changes + " modifications were made.\n\n");
@@ -202,10 +201,10 @@ namespace cmarcedit
                                 }
                             }
                             int num_delete_changes = 0;
-                            string delete_temp = m.DeleteField(ref 原始檔, ref criteria, ref indicators, num_of_reps, delete_ind, case_sensative, out num_delete_changes);
+                            string delete_temp = m.DeleteField(ref workingFile, ref criteria, ref indicators, num_of_reps, delete_ind, case_sensative, out num_delete_changes);
                             if (delete_temp.Trim().Length > 0 || num_delete_changes > 0)
                             {
-                                原始檔 = delete_temp;
+                                workingFile = delete_temp;
                             }
 
                             Console.WriteLine("Delete Field Results:\nCriteria: " + criteria + "\n" + num_delete_changes + " modifications were made.\n\n");
@@ -323,34 +322,34 @@ namespace cmarcedit
                             {
                               if (options_for_edit[0] == 103)
                               {
-                                edit_temp = m.Advanced_Edit(ref 原始檔, ref values, ref options_for_edit, out num_edit_changes);
+                                edit_temp = m.Advanced_Edit(ref workingFile, ref values, ref options_for_edit, out num_edit_changes);
                               }
                               else
                               {
-                                edit_temp = m.Edit_ControlField(ref 原始檔, ref values, out num_edit_changes);
+                                edit_temp = m.Edit_ControlField(ref workingFile, ref values, out num_edit_changes);
                               }
                             }
                             else{ 
                               if (values[1].IndexOf("$") > -1) { values[1] = values[1].Replace("$", ""); }
                               if (options_for_edit[0] == 103) { 
                                 options_for_edit[0] = 103;
-                                edit_temp = m.Advanced_Edit(ref 原始檔, ref values, ref options_for_edit, out num_edit_changes); 
+                                edit_temp = m.Advanced_Edit(ref workingFile, ref values, ref options_for_edit, out num_edit_changes); 
                               }
-                              else { edit_temp = m.Edit_Subfield(ref 原始檔, ref values, ref options_for_edit, out num_edit_changes); }
+                              else { edit_temp = m.Edit_Subfield(ref workingFile, ref values, ref options_for_edit, out num_edit_changes); }
                             }
                           }
                           else{ 
                             if (values[1].IndexOf("$") > -1) { values[1] = values[1].Replace("$", ""); }
                             if (options_for_edit[0] == 103) {
                                 options_for_edit[0] = 103;
-                                edit_temp = m.Advanced_Edit(ref 原始檔, ref values, ref options_for_edit, out num_edit_changes); 
+                                edit_temp = m.Advanced_Edit(ref workingFile, ref values, ref options_for_edit, out num_edit_changes); 
                             }
-                            else { edit_temp = m.Edit_Subfield(ref 原始檔, ref values, ref options_for_edit, out num_edit_changes); }
+                            else { edit_temp = m.Edit_Subfield(ref workingFile, ref values, ref options_for_edit, out num_edit_changes); }
                           }
 
                           if (num_edit_changes > 0 && edit_temp.Trim().Length > 0)
                           {
-                            原始檔 = edit_temp;
+                            workingFile = edit_temp;
                           }
                           Console.WriteLine("Edit Subfield Results:\n" + num_edit_changes + " modifications were made.\n\n");
 
@@ -396,15 +395,15 @@ namespace cmarcedit
                           string remove_temp = "";
                           if (remove_options[0] == 107)
                           {
-                            remove_temp = m.Remove_Subfield(ref 原始檔, ref remove_values, ref remove_options, out num_remove_changes);
+                            remove_temp = m.Remove_Subfield(ref workingFile, ref remove_values, ref remove_options, out num_remove_changes);
                           }
                           else
                           {
-                            remove_temp = m.Remove_Subfield_Text(ref 原始檔, ref remove_values, ref remove_options, out num_remove_changes);
+                            remove_temp = m.Remove_Subfield_Text(ref workingFile, ref remove_values, ref remove_options, out num_remove_changes);
                           }
                           if (num_remove_changes > 0 && remove_temp.Trim().Length > 0)
                           {
-                            原始檔 = remove_temp;
+                            workingFile = remove_temp;
                             Console.WriteLine("Delete Subfield Results:\n" + num_remove_changes + " modifications were made.\n\n");
                           }
 
@@ -426,10 +425,10 @@ namespace cmarcedit
                             edit_Criteria = edit_Criteria + "|" + edit_SubfieldCriteria;
                           }
                           int num_fieldedit_changes = 0;
-                          string fieldedit_temp = m.Edit_Field(ref 原始檔, ref edit_Criteria, ref edit_Indicators, ref edit_Pattern, edit_options, out num_fieldedit_changes);
+                          string fieldedit_temp = m.Edit_Field(ref workingFile, ref edit_Criteria, ref edit_Indicators, ref edit_Pattern, edit_options, out num_fieldedit_changes);
                           if (num_fieldedit_changes > 0 && fieldedit_temp.Trim().Length > 0)
                           {
-                            原始檔 = fieldedit_temp;
+                            workingFile = fieldedit_temp;
                           }
                           Console.WriteLine("Edit Field Process Complete\n" + num_fieldedit_changes + " modifications made.");
                           break;
@@ -466,10 +465,10 @@ namespace cmarcedit
                           if (File.Exists(helpers.ConfigDataPath() + "linked_data_profile.xml")) { currentPrefs["RULESFILE"] = helpers.ConfigDataPath() + "linked_data_profile.xml"; }
 
 
-                          string temp2 = m.BuildLinks(原始檔, 目標檔, currentPrefs);
+                          string temp2 = m.BuildLinks(workingFile, sDest, currentPrefs);
                           if (temp2.Trim().Length > 0)
                           {
-                            原始檔 = temp2;
+                            workingFile = temp2;
                           }
 
                           Console.WriteLine("Build Links Process has completed.\n");
@@ -507,10 +506,10 @@ namespace cmarcedit
                             buildNewFieldInfo["proxyParams"] = proxyStrings;
 
                             int num_bnfChanges = 0;
-                            string bnfString = m.BuildNewField(原始檔, buildNewFieldInfo, out num_bnfChanges);
+                            string bnfString = m.BuildNewField(workingFile, buildNewFieldInfo, out num_bnfChanges);
                             if (num_bnfChanges > 0 && bnfString.Trim().Length > 0)
                             {
-                              原始檔 = bnfString;
+                              workingFile = bnfString;
                             }
                             Console.WriteLine("Build New Field Task has completed.\nCritiera: " + (string)buildNewFieldInfo["pattern"] + "\n" + num_bnfChanges + " modifications have been made.");
 
@@ -563,8 +562,8 @@ namespace cmarcedit
                                 string rdaAbbrPath = helpers.ConfigDataPath() + "rda_abbrev.txt";
                                 string rdaReplacePath = helpers.ConfigDataPath() + "rda_fields.txt";
                                 int num_rdaChanged = 0;
-                                m.AACR2TwoRDA(原始檔, 目標檔, rda, rdaAbbrPath, rdaReplacePath, out num_rdaChanged);
-                                原始檔 = 目標檔;
+                                m.AACR2TwoRDA(workingFile, sDest, rda, rdaAbbrPath, rdaReplacePath, out num_rdaChanged);
+                                workingFile = sDest;
 
                                 Console.WriteLine("RDA Process has completed.");
                             }
@@ -584,8 +583,8 @@ namespace cmarcedit
                             options1[1] = newIndicator;
                             options1[2] = subcriteria;
                             options1[3] = newString;
-                            string indicator_temp = m.Change_Indicators(ref 原始檔, ref options1, out num_changes1);
-                            if (num_changes1 > 0) { 原始檔 = indicator_temp; }
+                            string indicator_temp = m.Change_Indicators(ref workingFile, ref options1, out num_changes1);
+                            if (num_changes1 > 0) { workingFile = indicator_temp; }
                             break;
 
                         case "swap":
@@ -644,10 +643,10 @@ namespace cmarcedit
                             options2[2] = newIndSet;
                             options2[3] = mergeField;
 
-                            string swap_temp = m.Swap_Fields(ref 原始檔, ref c11, ref c22, ref options2, out num_changes2);
+                            string swap_temp = m.Swap_Fields(ref workingFile, ref c11, ref c22, ref options2, out num_changes2);
                             if (num_changes2 > 0 && swap_temp.Trim().Length > 0)
                             {
-                                原始檔 = swap_temp;
+                                workingFile = swap_temp;
                             }
                             Console.WriteLine("Swap Field Function Completed.\n" + num_changes2 + " modifications were made.");
 
@@ -673,10 +672,10 @@ namespace cmarcedit
                                 continue; 
                             }
                             int num_dd_changes = 0;
-                            string ddd_temp = m.ConvertToDecimalDegrees(原始檔, action[1], out num_dd_changes);
+                            string ddd_temp = m.ConvertToDecimalDegrees(workingFile, action[1], out num_dd_changes);
                             if (num_dd_changes > 0)
                             {
-                              原始檔 = ddd_temp;
+                              workingFile = ddd_temp;
                               Console.WriteLine("Convert to Decimal Degrees completed.\n" + num_dd_changes + " modifications made.");
                             }
                           }
@@ -710,21 +709,21 @@ namespace cmarcedit
                           lineRead.Close();
                           string scc_temp = "";
                           bool scc_diary = false;
-                          scc_temp = m.CleanSmartCharaters(原始檔, regexforscleanup, out scc_diary);
+                          scc_temp = m.CleanSmartCharaters(workingFile, regexforscleanup, out scc_diary);
                           if (!scc_diary) { continue; }
-                          原始檔 = scc_temp;
+                          workingFile = scc_temp;
                           Console.WriteLine("Smart Character Clean-up has completed.");
 
                           break;
                         case "removeblanklines":
                           int value = 0;
-                          string btemp = m.RemoveBlankLines(ref 原始檔, out value);
-                          if (value > 0 && btemp.Trim().Length > 0) { 原始檔 = btemp; }
+                          string btemp = m.RemoveBlankLines(ref workingFile, out value);
+                          if (value > 0 && btemp.Trim().Length > 0) { workingFile = btemp; }
                           Console.WriteLine("Remove Blank Lines Processed.\n" + value + " modifications made.");
                           break;
                     }
                 }
-                if (原始檔 != 目標檔) { File.Copy(原始檔, 目標檔, true); }
+                if (workingFile != sDest) { File.Copy(workingFile, sDest, true); }
             }
             catch (Exception ex)
             {
