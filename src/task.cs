@@ -34,16 +34,16 @@ namespace cmarcedit
                     lpath = helpers.TaskDataPath() + lpath;
                 }
 
-                StreamReader mstring = new StreamReader(lpath);
-                while (mstring.Peek() > -1)
+                StreamReader taskReader = new StreamReader(lpath);
+                while (taskReader.Peek() > -1)
                 {
-                    currentLine = mstring.ReadLine();
+                    currentLine = taskReader.ReadLine();
                     if (currentLine.Trim().Length > 0)
                     {
                         action_list.Add(currentLine);
                     }
                 }
-                mstring.Close();
+                taskReader.Close();
 
                 if (!bSilent) { Console.WriteLine("Prepping Tasks..."); }
                 for (int i = 0; i < action_list.Count; i++)
@@ -465,10 +465,10 @@ namespace cmarcedit
                           if (File.Exists(helpers.ConfigDataPath() + "linked_data_profile.xml")) { currentPrefs["RULESFILE"] = helpers.ConfigDataPath() + "linked_data_profile.xml"; }
 
 
-                          string temp2 = m.BuildLinks(workingFile, sDest, currentPrefs);
-                          if (temp2.Trim().Length > 0)
+                          string links_temp = m.BuildLinks(workingFile, sDest, currentPrefs);
+                          if (links_temp.Trim().Length > 0)
                           {
-                            workingFile = temp2;
+                            workingFile = links_temp;
                           }
 
                           Console.WriteLine("Build Links Process has completed.\n");
@@ -577,14 +577,14 @@ namespace cmarcedit
                             string subcriteria = "";
                             string newIndicator = action[2];
                             string newString = action[4];
-                            string[] options1 = new string[4] { "".PadRight(2), "".PadRight(2), "".PadRight(2), "".PadRight(2) };
-                            int num_changes1 = 0;
-                            options1[0] = "=" + criteria;
-                            options1[1] = newIndicator;
-                            options1[2] = subcriteria;
-                            options1[3] = newString;
-                            string indicator_temp = m.Change_Indicators(ref workingFile, ref options1, out num_changes1);
-                            if (num_changes1 > 0) { workingFile = indicator_temp; }
+                            string[] indicator_values = new string[4] { "".PadRight(2), "".PadRight(2), "".PadRight(2), "".PadRight(2) };
+                            int num_indicator_changes = 0;
+                            indicator_values[0] = "=" + criteria;
+                            indicator_values[1] = newIndicator;
+                            indicator_values[2] = subcriteria;
+                            indicator_values[3] = newString;
+                            string indicator_temp = m.Change_Indicators(ref workingFile, ref indicator_values, out num_indicator_changes);
+                            if (num_indicator_changes > 0) { workingFile = indicator_temp; }
                             break;
 
                         case "swap":
@@ -612,43 +612,43 @@ namespace cmarcedit
                             if (action.Length >= 15) { ignoreInd = Convert.ToInt32(action[14]); }
 
 
-                            string[] c11 = new string[5] { "", "", "", "", "" };
-                            string[] c22 = new string[5] { "", "", "", "", "" };
-                            int[] options2 = new int[4] { 0, 0, 0, 0 };
-                            int num_changes2 = 0;
+                            string[] swap_source = new string[5] { "", "", "", "", "" };
+                            string[] swap_dest = new string[5] { "", "", "", "", "" };
+                            int[] swap_options = new int[4] { 0, 0, 0, 0 };
+                            int num_swap_changes = 0;
 
-                            c11[0] = criteria1;
-                            c11[1] = apply_criteria1;
-                            c11[2] = subcriteria1;
-                            c11[3] = criteria2;
-                            c11[4] = ignoreInd.ToString();
+                            swap_source[0] = criteria1;
+                            swap_source[1] = apply_criteria1;
+                            swap_source[2] = subcriteria1;
+                            swap_source[3] = criteria2;
+                            swap_source[4] = ignoreInd.ToString();
 
-                            if(c11[1].Length == 0) { c11[1] = "**"; }
+                            if(swap_source[1].Length == 0) { swap_source[1] = "**"; }
 
-                            c22[0] = apply_criteria2;
-                            c22[1] = subcriteria2;
-                            c22[2] = criteria3;
-                            c22[3] = requiredInd;
+                            swap_dest[0] = apply_criteria2;
+                            swap_dest[1] = subcriteria2;
+                            swap_dest[2] = criteria3;
+                            swap_dest[3] = requiredInd;
                             if(replaceField == 0)
                             {
-                                c22[4] = Convert.ToBoolean(0).ToString(); 
+                                swap_dest[4] = Convert.ToBoolean(0).ToString(); 
                             }
                             else
                             {
-                                c22[4] = Convert.ToBoolean(1).ToString(); 
+                                swap_dest[4] = Convert.ToBoolean(1).ToString(); 
                             }
 
-                            options2[0] = reqIndPOSInt;
-                            options2[1] = deleteSource;
-                            options2[2] = newIndSet;
-                            options2[3] = mergeField;
+                            swap_options[0] = reqIndPOSInt;
+                            swap_options[1] = deleteSource;
+                            swap_options[2] = newIndSet;
+                            swap_options[3] = mergeField;
 
-                            string swap_temp = m.Swap_Fields(ref workingFile, ref c11, ref c22, ref options2, out num_changes2);
-                            if (num_changes2 > 0 && swap_temp.Trim().Length > 0)
+                            string swap_temp = m.Swap_Fields(ref workingFile, ref swap_source, ref swap_dest, ref swap_options, out num_swap_changes);
+                            if (num_swap_changes > 0 && swap_temp.Trim().Length > 0)
                             {
                                 workingFile = swap_temp;
                             }
-                            Console.WriteLine("Swap Field Function Completed.\n" + num_changes2 + " modifications were made.");
+                            Console.WriteLine("Swap Field Function Completed.\n" + num_swap_changes + " modifications were made.");
 
                             break;
                         case "converttodecimal":
@@ -708,9 +708,9 @@ namespace cmarcedit
                           }
                           lineRead.Close();
                           string scc_temp = "";
-                          bool scc_diary = false;
-                          scc_temp = m.CleanSmartCharaters(workingFile, regexforscleanup, out scc_diary);
-                          if (!scc_diary) { continue; }
+                          bool scc_changed = false;
+                          scc_temp = m.CleanSmartCharaters(workingFile, regexforscleanup, out scc_changed);
+                          if (!scc_changed) { continue; }
                           workingFile = scc_temp;
                           Console.WriteLine("Smart Character Clean-up has completed.");
 
