@@ -121,7 +121,7 @@ namespace cmarcedit
                             {
                                 tags = fixed_values;
                                 tags = m.fixRegEx(tags);
-                                isTag = Convert.ToInt32(field_specific);
+                                isTag = field_specific;
                             }
 
                             r_temp = m.Replace_Special(ref workingFile, ref find, ref replace, repcount, ref tags, isTag, out num_changes);
@@ -251,8 +251,8 @@ namespace cmarcedit
                                 }
                                 right = Convert.ToInt32(case_sensative_spliter[1]);
                               }
-                              options_for_edit[1] = Convert.ToInt32(Convert.ToInt32(right)); //Specifiy case sensative search
-                              options_for_edit[0] = Convert.ToInt32(left);
+                              options_for_edit[1] = right; //Specifiy case sensative search
+                              options_for_edit[0] = left;
                           }
                           else
                           {
@@ -459,7 +459,7 @@ namespace cmarcedit
                           currentPrefs["LCID"] = Convert.ToBoolean(Convert.ToInt32(linkedData["option1"]));
                           currentPrefs["OCLCWORKID"] = Convert.ToBoolean(Convert.ToInt32(linkedData["option4"]));
                           currentPrefs["AUTOSUBJECT"] = Convert.ToBoolean(Convert.ToInt32(linkedData["option2"]));
-                          currentPrefs["OCLCFIELD"] = (string)linkedData["option5"];
+                          currentPrefs["OCLCFIELD"] = linkedData["option5"];
                           currentPrefs["F3xx"] = Convert.ToBoolean(Convert.ToInt32(linkedData["option6"]));
                           currentPrefs["LIMITCOLLECTION"] = "";
                           if (File.Exists(helpers.ConfigDataPath() + "linked_data_profile.xml")) { currentPrefs["RULESFILE"] = helpers.ConfigDataPath() + "linked_data_profile.xml"; }
@@ -511,7 +511,7 @@ namespace cmarcedit
                             {
                               workingFile = bnfString;
                             }
-                            Console.WriteLine("Build New Field Task has completed.\nCritiera: " + (string)buildNewFieldInfo["pattern"] + "\n" + num_bnfChanges + " modifications have been made.");
+                            Console.WriteLine("Build New Field Task has completed.\nCritiera: " + buildNewFieldInfo["pattern"] + "\n" + num_bnfChanges + " modifications have been made.");
 
                             break;
                         case "rdahelper":
@@ -631,11 +631,11 @@ namespace cmarcedit
                             swap_dest[3] = requiredInd;
                             if(replaceField == 0)
                             {
-                                swap_dest[4] = Convert.ToBoolean(0).ToString(); 
+                                swap_dest[4] = false.ToString(); 
                             }
                             else
                             {
-                                swap_dest[4] = Convert.ToBoolean(1).ToString(); 
+                                swap_dest[4] = true.ToString(); 
                             }
 
                             swap_options[0] = reqIndPOSInt;
